@@ -45,292 +45,331 @@ internal partial class Module1
     [FixedAddressValueType]
     internal unsafe static delegate*<void>* __onexitend_app_domain;
 
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", CallingConvention = CallingConvention.ThisCall, EntryPoint = "", SetLastError = true)]
+    [DllImport("msvcp", CallingConvention = CallingConvention.ThisCall, EntryPoint = "CopyConstruct", SetLastError = true)]
     public unsafe static extern std.m* CopyConstruct(std.m* self, std.m* other);
 
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", CallingConvention = CallingConvention.ThisCall, EntryPoint = "", SetLastError = true)]
+    [DllImport("msvcp", CallingConvention = CallingConvention.ThisCall, EntryPoint = "Destruct", SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void Destruct(std.m* self);
 
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", CallingConvention = CallingConvention.ThisCall, EntryPoint = "", SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    public unsafe static extern sbyte* GetCString(std.m* self);
+    public unsafe static sbyte* GetCString(std.m* self)
+    {
+        return CRuntime.CString(self);
+    }
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", CallingConvention = CallingConvention.ThisCall, EntryPoint = "", SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("msvcp", CallingConvention = CallingConvention.ThisCall, EntryPoint = "CopyConstruct", SetLastError = true)]
     public unsafe static extern std.co* CopyConstruct(std.co* self, std.co* other);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", CallingConvention = CallingConvention.ThisCall, EntryPoint = "", SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("msvcp", CallingConvention = CallingConvention.ThisCall, EntryPoint = "CopyConstruct", SetLastError = true)]
     public unsafe static extern std.cl* CopyConstruct(std.cl* self, std.cl* other);
 
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", CallingConvention = CallingConvention.ThisCall, EntryPoint = "", SetLastError = true)]
+    [DllImport("msvcp", CallingConvention = CallingConvention.ThisCall, EntryPoint = "CopyConstruct", SetLastError = true)]
     public unsafe static extern std.cz* CopyConstruct(std.cz* self, std.cz* other);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public unsafe static extern void strasgn(sbyte** target, sbyte* source);
-
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [SuppressUnmanagedCodeSecurity]
-    public unsafe static extern void delete(void* block);
-
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [SuppressUnmanagedCodeSecurity]
-    public unsafe static extern void DeleteArray(void* block);
-
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    [SuppressUnmanagedCodeSecurity]
-    public unsafe static extern void string_delete(sbyte** target);
+    public unsafe static void strasgn(sbyte** target, sbyte* source)
+    {
+        // The string the slot already holds is released first; a null source leaves the slot 0.
+        string_delete(target);
+        if (source != null)
+        {
+            *(int*)target = (int)@new(strlen(source) + 1);
+            strcpy((sbyte*)*(int*)target, source);
+        }
+    }
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    public unsafe static extern JSYS* Construct(JSYS* self);
+    public unsafe static void delete(void* block)
+    {
+        CRuntime.Delete(block);
+    }
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public unsafe static extern void Reset(JSYS* self);
+    public unsafe static void DeleteArray(void* block)
+    {
+        CRuntime.Delete(block);
+    }
 
-    [DllImport("", CallingConvention = CallingConvention.ThisCall, EntryPoint = "", SetLastError = true)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    public unsafe static void string_delete(sbyte** target)
+    {
+        if (*(int*)target != 0)
+        {
+            delete((void*)*(int*)target);
+            *(int*)target = 0;
+        }
+    }
+
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
+    public unsafe static JSYS* Construct(JSYS* self)
+    {
+        memset(self, 0, 76);
+        return self;
+    }
+
+    [MethodImpl(MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public unsafe static void Reset(JSYS* self)
+    {
+        // Keeps the current directory as a string at offset 52.
+        IntPtr directory = Marshal.StringToCoTaskMemUTF8(Environment.CurrentDirectory);
+        strasgn((sbyte**)((nint)self + 52), (sbyte*)directory);
+        Marshal.FreeCoTaskMem(directory);
+    }
+
+    [DllImport("msvcp", CallingConvention = CallingConvention.ThisCall, EntryPoint = "Construct", SetLastError = true)]
+    [SuppressUnmanagedCodeSecurity]
     public unsafe static extern std._Lockit* Construct(std._Lockit* self, int kind);
 
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", CallingConvention = CallingConvention.ThisCall, EntryPoint = "", SetLastError = true)]
+    [DllImport("msvcp", CallingConvention = CallingConvention.ThisCall, EntryPoint = "Destruct", SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void Destruct(std._Lockit* self);
 
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", CallingConvention = CallingConvention.ThisCall, EntryPoint = "", SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.ThisCall, EntryPoint = "CopyConstruct", SetLastError = true)]
     public unsafe static extern std.exception* CopyConstruct(std.exception* self, std.exception* other);
 
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", CallingConvention = CallingConvention.ThisCall, EntryPoint = "", SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.ThisCall, EntryPoint = "Destruct", SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void Destruct(std.exception* self);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, EntryPoint = "wmemcpy", SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     public unsafe static extern void CopyWideChars(char* destination, char* source, uint count);
 
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("libc", CallingConvention = CallingConvention.Cdecl, EntryPoint = "strcpy", SetLastError = true)]
     public unsafe static extern sbyte* strcpy(sbyte* destination, sbyte* source);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("libc", CallingConvention = CallingConvention.Cdecl, EntryPoint = "strlen", SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     public unsafe static extern uint strlen(sbyte* text);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("libc", CallingConvention = CallingConvention.Cdecl, EntryPoint = "strncmp", SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int strncmp(sbyte* left, sbyte* right, uint count);
 
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    public unsafe static extern void* @new(uint size);
+    public unsafe static void* @new(uint size)
+    {
+        return CRuntime.New(size);
+    }
 
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("libc", CallingConvention = CallingConvention.Cdecl, EntryPoint = "strcat", SetLastError = true)]
     public unsafe static extern sbyte* strcat(sbyte* destination, sbyte* source);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    public unsafe static extern int fclose(_iobuf* stream);
+    public unsafe static int fclose(_iobuf* stream)
+    {
+        return CRuntime.Close(stream);
+    }
 
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", CallingConvention = CallingConvention.StdCall, EntryPoint = "", SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    public unsafe static extern int DeviceIoControl(void* device, uint controlCode, void* inBuffer, uint inSize, void* outBuffer, uint outSize, uint* bytesReturned, _OVERLAPPED* overlapped);
+    public unsafe static int DeviceIoControl(void* device, uint controlCode, void* inBuffer, uint inSize, void* outBuffer, uint outSize, uint* bytesReturned, _OVERLAPPED* overlapped)
+    {
+        return CyUsb.IoControl(device, controlCode, inBuffer, inSize, outBuffer, outSize, bytesReturned);
+    }
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("libc", CallingConvention = CallingConvention.Cdecl, EntryPoint = "memset", SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     public unsafe static extern void* memset(void* destination, int value, uint count);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    public unsafe static extern int fflush(_iobuf* stream);
+    public unsafe static int fflush(_iobuf* stream)
+    {
+        return CRuntime.Flush(stream);
+    }
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public unsafe static extern CCyUSBDevice* Construct(CCyUSBDevice* self, void* window, _GUID guid, int open);
-
-    [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    public unsafe static extern void Destruct(CCyUSBDevice* self);
-
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    [SuppressUnmanagedCodeSecurity]
-    public unsafe static extern byte DeviceCount(CCyUSBDevice* self);
+    public unsafe static CCyUSBDevice* Construct(CCyUSBDevice* self, void* window, _GUID guid, int open)
+    {
+        return CyUsb.Construct(self, open);
+    }
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
+    public unsafe static void Destruct(CCyUSBDevice* self)
+    {
+        CyUsb.Close(self);
+    }
+
+    [MethodImpl(MethodImplOptions.PreserveSig)]
+    [SuppressUnmanagedCodeSecurity]
+    public unsafe static byte DeviceCount(CCyUSBDevice* self)
+    {
+        return CyUsb.DeviceCount();
+    }
+
+    [SuppressUnmanagedCodeSecurity]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     [return: MarshalAs(UnmanagedType.U1)]
-    public unsafe static extern bool Open(CCyUSBDevice* self, byte index);
+    public unsafe static bool Open(CCyUSBDevice* self, byte index)
+    {
+        return CyUsb.Open(self, index);
+    }
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public unsafe static extern void Close(CCyUSBDevice* self);
+    public unsafe static void Close(CCyUSBDevice* self)
+    {
+        CyUsb.Close(self);
+    }
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void* Allocate(uint size);
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     public unsafe static extern PARA_SETUP* Construct(PARA_SETUP* self, sbyte* fileName);
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     public unsafe static extern int ReadEntry(PARA_SETUP* self, sbyte* key, sbyte* value);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void Destruct(PARA_SETUP* self);
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     public unsafe static extern void Destruct(TP* self);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern sbyte ReadChar(TP* self);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void WriteChar(TP* self, sbyte value);
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     public unsafe static extern void Close(TP* self);
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     public unsafe static extern TP* Construct(TP* self, sbyte* name, uint size, int mode);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern TP* Construct(TP* self, sbyte* name, uint size, uint count, int mode);
 
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("libc", CallingConvention = CallingConvention.Cdecl, EntryPoint = "atoi", SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int atoi(sbyte* text);
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
-    public unsafe static extern void set_bit(uint* word, uint bitIndex, uint value);
+    [MethodImpl(MethodImplOptions.PreserveSig)]
+    public unsafe static void set_bit(uint* word, uint bitIndex, uint value)
+    {
+        if (value != 0)
+        {
+            *word |= 1u << (int)bitIndex;
+        }
+        else
+        {
+            *word &= ~(1u << (int)bitIndex);
+        }
+    }
 
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, EntryPoint = "_get_errno", SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int _get_errno(int* value);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, EntryPoint = "_chdir", SetLastError = true)]
     public unsafe static extern int _chdir(sbyte* path);
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    public unsafe static extern _iobuf* fopen(sbyte* path, sbyte* mode);
+    public unsafe static _iobuf* fopen(sbyte* path, sbyte* mode)
+    {
+        return CRuntime.Open(path, mode);
+    }
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, EntryPoint = "_getdcwd", SetLastError = true)]
     public unsafe static extern sbyte* _getdcwd(int drive, sbyte* buffer, int length);
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, EntryPoint = "_errno", SetLastError = true)]
     public unsafe static extern int* _errno();
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, EntryPoint = "wcstombs_s", SetLastError = true)]
     public unsafe static extern int wcstombs_s(uint* converted, sbyte* destination, uint size, char* source, uint count);
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern int bit(uint word, uint bitIndex);
+    public static int bit(uint word, uint bitIndex)
+    {
+        return (int)((word >> (int)bitIndex) & 1);
+    }
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     public unsafe static extern void* _getFiberPtrId();
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, EntryPoint = "_amsg_exit", SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void _amsg_exit(int code);
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
+    [MethodImpl(MethodImplOptions.PreserveSig)]
     public static extern void __security_init_cookie();
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", CallingConvention = CallingConvention.StdCall, EntryPoint = "", SetLastError = true)]
+    [DllImport("kernel32", CallingConvention = CallingConvention.StdCall, EntryPoint = "Sleep", SetLastError = true)]
     public static extern void Sleep(uint milliseconds);
 
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    public static extern void ThrowModuleLoadException(string message, Exception innerException);
+    public static void ThrowModuleLoadException(string message, Exception innerException)
+    {
+        ModuleSupport.ThrowLoadException(message, innerException);
+    }
 
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, EntryPoint = "ThrowModuleLoadException", SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
     public static extern void ThrowModuleLoadException(string message);
 
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, EntryPoint = "RaiseModuleLoadFailure", SetLastError = true)]
     public static extern void RaiseModuleLoadFailure();
 
-    [MethodImpl(MethodImplOptions.Unmanaged)]
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
-    public static extern void ThrowNestedModuleLoadException(Exception innerException, Exception nestedException);
-
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    [SuppressUnmanagedCodeSecurity]
-    public static extern void RegisterModuleUninitializer(EventHandler handler);
+    public static void ThrowNestedModuleLoadException(Exception innerException, Exception nestedException)
+    {
+        ModuleSupport.ThrowNestedLoadException(innerException, nestedException);
+    }
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
-    public static extern void _cexit();
+    public static void RegisterModuleUninitializer(EventHandler handler)
+    {
+        ModuleSupport.RegisterUninitializer(handler);
+    }
 
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
     [SuppressUnmanagedCodeSecurity]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    public static void _cexit()
+    {
+        CRuntime.FlushAll();
+    }
+
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, EntryPoint = "__FrameUnwindFilter", SetLastError = true)]
+    [SuppressUnmanagedCodeSecurity]
     public unsafe static extern int __FrameUnwindFilter(_EXCEPTION_POINTERS* pointers);
 
     [SuppressUnmanagedCodeSecurity]
-    [DllImport("", CallingConvention = CallingConvention.Cdecl, EntryPoint = "", SetLastError = true)]
-    [MethodImpl(MethodImplOptions.Unmanaged)]
+    [DllImport("msvcrt", CallingConvention = CallingConvention.Cdecl, EntryPoint = "terminate", SetLastError = true)]
     public static extern void terminate();
 
     /// <summary>
@@ -2232,33 +2271,36 @@ internal partial class Module1
     [DebuggerStepThrough]
     internal unsafe static kh* Construct(kh* self)
     {
-        // The handle is kept in a 4-byte field, like every pointer here, so this layout holds only
-        // with 32-bit pointers.
+        // The handle does not fit the 4-byte field in a 64-bit process, so it is kept in an 8-byte
+        // cell from @new and the field holds the cell's address, like every pointer here.
         IntPtr value = (nint)GCHandle.Alloc(null);
-        *(int*)self = (int)value.ToPointer();
+        IntPtr* cell = (IntPtr*)@new(8);
+        *cell = value;
+        *(int*)self = (int)cell;
         return self;
     }
 
     [DebuggerStepThrough]
     internal unsafe static void Destruct(kh* self)
     {
-        GCHandle gCHandle = (GCHandle)new IntPtr(*(int*)self);
+        GCHandle gCHandle = (GCHandle)(*(IntPtr*)*(int*)self);
         // The field is zeroed after Free so the freed handle value is not kept.
         gCHandle.Free();
+        delete((void*)*(int*)self);
         *(int*)self = 0;
     }
 
     [DebuggerStepThrough]
     internal unsafe static kh* SetTarget(kh* self, string text)
     {
-        GCHandle gCHandle = (GCHandle)new IntPtr(*(int*)self);
+        GCHandle gCHandle = (GCHandle)(*(IntPtr*)*(int*)self);
         gCHandle.Target = text;
         return self;
     }
 
     internal unsafe static string GetTarget(kh* self)
     {
-        return (string)((GCHandle)new IntPtr(*(int*)self)).Target;
+        return (string)((GCHandle)(*(IntPtr*)*(int*)self)).Target;
     }
 
     internal unsafe static void RegisterAppDomainExit()
@@ -2284,9 +2326,9 @@ internal partial class Module1
         int result = 0;
         if (InitializeAtExitLock() == expected)
         {
-            // 128 bytes hold 32 four-byte function pointers, and apg records that capacity. The
-            // method returns 0 when the lock cannot be set up.
-            IntPtr intPtr = Marshal.AllocHGlobal(128);
+            // The table holds 32 function pointers, and apg records that capacity. The method
+            // returns 0 when the lock cannot be set up.
+            IntPtr intPtr = Marshal.AllocHGlobal(32 * sizeof(delegate*<void>));
             api = (delegate*<void>*)intPtr.ToPointer();
             aph = api;
             apg = 32u;
@@ -2303,7 +2345,7 @@ internal partial class Module1
         // setup fails.
         if (InitializeAtExitLock() == flag)
         {
-            IntPtr intPtr = Marshal.AllocHGlobal(128);
+            IntPtr intPtr = Marshal.AllocHGlobal(32 * sizeof(delegate*<void>));
             __onexitbegin_app_domain = (delegate*<void>*)intPtr.ToPointer();
             __onexitend_app_domain = __onexitbegin_app_domain;
             __exit_list_size_app_domain = 32u;
@@ -2325,8 +2367,8 @@ internal partial class Module1
         // A zero handle gives null.
         if (handle != 0)
         {
-            IntPtr value = new IntPtr(handle);
-            return (ValueType)GCHandle.FromIntPtr(value);
+            IntPtr value = *(IntPtr*)handle;
+            return (ValueType)GCHandle.FromIntPtr(value).Target;
         }
         return null;
     }
@@ -2343,5 +2385,432 @@ internal partial class Module1
         // The pointer value is treated as a metadata token and resolved within this module.
         IntPtr functionPointer = GetThisModuleHandle().ResolveMethodHandle((int)(void*)methodToken).GetFunctionPointer();
         return (delegate*<void*>)functionPointer.ToPointer();
+    }
+
+    /// <summary>
+    /// The indent of a dump line, two spaces for each level.
+    /// </summary>
+    internal static int debugdump_level;
+
+    /// <summary>
+    /// Starts the module when it loads, the way a mixed module starts: a LanguageSupport on the
+    /// stack runs the startup stages and is destroyed after them.
+    /// </summary>
+    [ModuleInitializer]
+    internal unsafe static void LoadModule()
+    {
+        b.LanguageSupport languageSupport = default;
+        Construct(&languageSupport);
+        try
+        {
+            Initialize(&languageSupport);
+        }
+        finally
+        {
+            Destruct(&languageSupport);
+        }
+    }
+
+    /// <summary>
+    /// Zeroes the fields and gives the log its prefix array of 256 slots at offset 4.
+    /// </summary>
+    internal unsafe static MY_LOG* Construct(MY_LOG* log)
+    {
+        memset(log, 0, 20);
+        *(int*)((nint)log + 4) = (int)memset(@new(1024), 0, 1024);
+        return log;
+    }
+
+    internal unsafe static void bal(MY_LOG* log, sbyte* path)
+    {
+        strasgn((sbyte**)log, path);
+    }
+
+    /// <summary>
+    /// Opens the file named at offset 0 into the stream at 16, which stays 0 when it cannot.
+    /// </summary>
+    internal unsafe static void bam(MY_LOG* log)
+    {
+        *(int*)((nint)log + 16) = (int)MY_LOG_fopen((sbyte*)*(int*)log);
+    }
+
+    /// <summary>
+    /// Opens the file for appending. A null path or a failure gives 0.
+    /// </summary>
+    internal unsafe static _iobuf* MY_LOG_fopen(sbyte* path)
+    {
+        if (path == null)
+        {
+            return null;
+        }
+        fixed (byte* mode = "a"u8)
+        {
+            return fopen(path, (sbyte*)mode);
+        }
+    }
+
+    /// <summary>
+    /// Writes the prefixes 0..depth-1 and then the text, with the same steps as LogPrint.
+    /// </summary>
+    internal unsafe static void bat(MY_LOG* log, sbyte* text)
+    {
+        if ((*(int*)((nint)log + 12) & 1) == 0)
+        {
+            if (*(int*)((nint)log + 16) == 0)
+            {
+                bam(log);
+            }
+            fixed (byte* format = "%s"u8)
+            {
+                for (int index = 0; index < *(int*)((nint)log + 8); index++)
+                {
+                    fprintf((_iobuf*)*(int*)((nint)log + 16), (sbyte*)format, (sbyte*)*(int*)(*(int*)((nint)log + 4) + index * 4));
+                }
+                fprintf((_iobuf*)*(int*)((nint)log + 16), (sbyte*)format, text);
+            }
+            fflush((_iobuf*)*(int*)((nint)log + 16));
+        }
+    }
+
+    internal unsafe static void bat(MY_LOG* log, [MarshalAs(UnmanagedType.U1)] bool value, sbyte* format)
+    {
+        LogPrint(log, value ? 1 : 0, format);
+    }
+
+    /// <summary>
+    /// Dumps the bytes as hex, 16 a line. Nothing is written when stream is 0.
+    /// </summary>
+    internal unsafe static void bau(MY_LOG* log, _iobuf* stream, byte* data, uint length)
+    {
+        fixed (byte* format = "%02X "u8)
+        {
+            for (uint index = 0; stream != null && index < length; index++)
+            {
+                DumpValue(stream, (sbyte*)format, *(byte*)((nint)data + index), index, length, 16);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Dumps the words as hex, 8 a line. Nothing is written when stream is 0.
+    /// </summary>
+    internal unsafe static void bau(MY_LOG* log, _iobuf* stream, uint* data, uint length)
+    {
+        fixed (byte* format = "%08X "u8)
+        {
+            for (uint index = 0; stream != null && index < length; index++)
+            {
+                DumpValue(stream, (sbyte*)format, *(uint*)((nint)data + index * 4), index, length, 8);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Writes one value of a dump. A line starts with two spaces for each debugdump level, and ends
+    /// after perLine values or the last one; each line is flushed.
+    /// </summary>
+    internal unsafe static void DumpValue(_iobuf* stream, sbyte* format, uint value, uint index, uint length, uint perLine)
+    {
+        fixed (byte* indent = "  "u8, lineEnd = "\n"u8)
+        {
+            for (int level = 0; index % perLine == 0 && level < debugdump_level; level++)
+            {
+                fprintf(stream, (sbyte*)indent, 0);
+            }
+            fprintf(stream, format, value);
+            if (index % perLine == perLine - 1 || index == length - 1)
+            {
+                fprintf(stream, (sbyte*)lineEnd, 0);
+                fflush(stream);
+            }
+        }
+    }
+
+    /// <summary>
+    /// Gives the eight texts their 256-byte buffers, empty, and sets both values to 0.
+    /// </summary>
+    internal unsafe static SYTATOR.Message_Center* Construct(SYTATOR.Message_Center* self)
+    {
+        memset(self, 0, 44);
+        for (int index = 0; index < 8; index++)
+        {
+            *(int*)((nint)self + 4 + index * 4) = (int)memset(@new(256), 0, 256);
+        }
+        return self;
+    }
+
+    /// <summary>
+    /// Sends the command packet to the device whose CCyUSBDevice is held at offset 4. When a log
+    /// stream is held at offset 264, the command and value are written to it as a line.
+    /// </summary>
+    internal unsafe static void asu(USB.USB_IDC* usb, uint command, int first, int second, int third, int value)
+    {
+        int* packet = stackalloc int[5] { (int)command, first, second, third, value };
+        uint returned;
+        DeviceIoControl(UsbDeviceHandle((CCyUSBDevice*)*(int*)((nint)usb + 4)), CyUsb.CommandCode, packet, 20, null, 0, &returned, null);
+        if (*(int*)((nint)usb + 264) != 0)
+        {
+            fixed (byte* commandFormat = "%u "u8, valueFormat = "%u\n"u8)
+            {
+                fprintf((_iobuf*)*(int*)((nint)usb + 264), (sbyte*)commandFormat, command);
+                fprintf((_iobuf*)*(int*)((nint)usb + 264), (sbyte*)valueFormat, (uint)value);
+            }
+            fflush((_iobuf*)*(int*)((nint)usb + 264));
+        }
+    }
+
+    /// <summary>
+    /// Reads count words from address.
+    /// </summary>
+    internal unsafe static void atq(USB.USBX* usbx, uint address, uint* buffer, int count)
+    {
+        uint* request = stackalloc uint[2] { address, (uint)count };
+        uint returned;
+        DeviceIoControl(UsbDeviceHandle((CCyUSBDevice*)*(int*)((nint)usbx + 4)), CyUsb.ReadCode, request, 8, buffer, (uint)count * 4, &returned, null);
+    }
+
+    /// <summary>
+    /// Sends a vendor control request and puts the one-word answer in buffer.
+    /// </summary>
+    internal unsafe static void atc(USB.USB_IDC* usb, uint request, uint wValue, uint wIndex, uint* buffer)
+    {
+        uint* setup = stackalloc uint[3] { request, wValue, wIndex };
+        uint returned;
+        DeviceIoControl(UsbDeviceHandle((CCyUSBDevice*)*(int*)((nint)usb + 4)), CyUsb.ControlCode, setup, 12, buffer, 4, &returned, null);
+    }
+
+    /// <summary>
+    /// Reads size bytes of the device's data stream.
+    /// </summary>
+    internal unsafe static void atu(USB.USBX* usbx, byte* buffer, int size)
+    {
+        uint returned;
+        DeviceIoControl(UsbDeviceHandle((CCyUSBDevice*)*(int*)((nint)usbx + 4)), CyUsb.StreamCode, null, 0, buffer, (uint)size, &returned, null);
+    }
+
+    /// <summary>
+    /// Reads one 64-byte packet of the data stream.
+    /// </summary>
+    internal unsafe static void atr(USB.USBX* usbx, byte* buffer)
+    {
+        atu(usbx, buffer, 64);
+    }
+
+    internal unsafe static void asq(USB.USB_IDC* usb, _iobuf* stream)
+    {
+        *(int*)((nint)usb + 264) = (int)stream;
+    }
+
+    internal unsafe static void ath(USB.USB_Group* self)
+    {
+        Clear(self);
+    }
+
+    internal unsafe static byte axy(SYTATOR.Module_FPGA* self, byte address)
+    {
+        return GetCachedRegister(self, address);
+    }
+
+    /// <summary>
+    /// Caches the value and sends it to the device with the address as the command.
+    /// </summary>
+    internal unsafe static void ayb(SYTATOR.Module_FPGA* self, byte address, byte value)
+    {
+        SetCachedRegister(self, address, value);
+        SendCommand((USB.USB_IDC*)*(int*)((nint)self + 4), address, value);
+    }
+
+    /// <summary>
+    /// Reads the register from the device; the cache is left as it is.
+    /// </summary>
+    internal unsafe static byte axz(SYTATOR.Module_FPGA* self, byte address)
+    {
+        uint value;
+        Read((USB.USB_IDC*)*(int*)((nint)self + 4), address, &value, 1);
+        return (byte)value;
+    }
+
+    internal unsafe static void ayc(SYTATOR.Module_FPGA* self, byte address, uint bitIndex, uint value)
+    {
+        uint word = axy(self, address);
+        set_bit(&word, bitIndex, value);
+        ayb(self, address, (byte)word);
+    }
+
+    /// <summary>
+    /// Selects the bank with bit 1 of address 31, as the slot methods do, then reads the register.
+    /// </summary>
+    internal unsafe static byte ayp(SYTATOR.Module_FPGA* self, byte bank, byte address)
+    {
+        ayc(self, 31, 1, bank);
+        return axz(self, address);
+    }
+
+    internal unsafe static void ayo(SYTATOR.Module_FPGA* self, byte bank, byte address, byte value)
+    {
+        ayc(self, 31, 1, bank);
+        ayb(self, address, value);
+    }
+
+    /// <summary>
+    /// Keeps the first value at offset 4 and sends it as command 257. ars, arr and art do the same
+    /// for offsets 8, 12 and 16 and commands 258, 259 and 260.
+    /// </summary>
+    internal unsafe static void arq(SYTATOR.SYN.SYN_CLR* self, uint value)
+    {
+        *(int*)((nint)self + 4) = (int)value;
+        SendCommand((USB.USB_IDC*)*(int*)self, 257, value);
+    }
+
+    internal unsafe static void ars(SYTATOR.SYN.SYN_CLR* self, uint value)
+    {
+        *(int*)((nint)self + 8) = (int)value;
+        SendCommand((USB.USB_IDC*)*(int*)self, 258, value);
+    }
+
+    internal unsafe static void arr(SYTATOR.SYN.SYN_CLR* self, uint value)
+    {
+        *(int*)((nint)self + 12) = (int)value;
+        SendCommand((USB.USB_IDC*)*(int*)self, 259, value);
+    }
+
+    internal unsafe static void art(SYTATOR.SYN.SYN_CLR* self, uint value)
+    {
+        *(int*)((nint)self + 16) = (int)value;
+        SendCommand((USB.USB_IDC*)*(int*)self, 260, value);
+    }
+
+    /// <summary>
+    /// Drives the load line: command 272 with 0 or 1.
+    /// </summary>
+    internal unsafe static void aru(SYTATOR.SYN.SYN_CLR* self, [MarshalAs(UnmanagedType.U1)] bool state)
+    {
+        SendCommand((USB.USB_IDC*)*(int*)self, 272, state ? 1u : 0u);
+    }
+
+    /// <summary>
+    /// Drives the clock line: command 273 with 0 or 1.
+    /// </summary>
+    internal unsafe static void ary(SYTATOR.SYN.SYN_CLR* self, [MarshalAs(UnmanagedType.U1)] bool state)
+    {
+        SendCommand((USB.USB_IDC*)*(int*)self, 273, state ? 1u : 0u);
+    }
+
+    internal unsafe static void arn(SYTATOR.SYN.SYN_CLR* self, uint address, uint value)
+    {
+        SendCommand((USB.USB_IDC*)*(int*)self, 256 + address, value);
+    }
+
+    /// <summary>
+    /// True when the first word of command, up to a space or the end, is word.
+    /// </summary>
+    [return: MarshalAs(UnmanagedType.U1)]
+    internal unsafe static bool IsFirstWord(sbyte* command, sbyte* word)
+    {
+        uint length = strlen(word);
+        return strncmp(command, word, length) == 0 && (*(sbyte*)((nint)command + length) == 0 || *(sbyte*)((nint)command + length) == 32);
+    }
+
+    /// <summary>
+    /// Skips the word text starts with and the spaces after it, so an empty result means no more
+    /// words.
+    /// </summary>
+    internal unsafe static sbyte* NextWord(sbyte* text)
+    {
+        while (*text != 0 && *text != 32)
+        {
+            text++;
+        }
+        while (*text == 32)
+        {
+            text++;
+        }
+        return text;
+    }
+
+    /// <summary>
+    /// "USB_CPU command value" sends the command through the USB interface of the module at offset
+    /// 4. Like the other parsers it returns 1 when handled, 0 when the first word is another, and
+    /// -1 when a word is missing.
+    /// </summary>
+    internal unsafe static int bav(SYTATOR.Parser_USB_CPU* self, sbyte* command)
+    {
+        fixed (byte* word = "USB_CPU"u8)
+        {
+            if (!IsFirstWord(command, (sbyte*)word))
+            {
+                return 0;
+            }
+        }
+        sbyte* commandText = NextWord(command);
+        sbyte* valueText = NextWord(commandText);
+        if (*valueText == 0)
+        {
+            return -1;
+        }
+        SendCommand((USB.USB_IDC*)*(int*)(*(int*)((nint)self + 4) + 4), (uint)atoi(commandText), (uint)atoi(valueText));
+        return 1;
+    }
+
+    /// <summary>
+    /// "EPROM index text" sets text 1..4 of the record at offset 4 to the rest of the line; another
+    /// index is treated as missing.
+    /// </summary>
+    internal unsafe static int baw(SYTATOR.Parser_EPROM* self, sbyte* command)
+    {
+        fixed (byte* word = "EPROM"u8)
+        {
+            if (!IsFirstWord(command, (sbyte*)word))
+            {
+                return 0;
+            }
+        }
+        sbyte* indexText = NextWord(command);
+        sbyte* text = NextWord(indexText);
+        SYTATOR.Module_EPROM* eprom = (SYTATOR.Module_EPROM*)*(int*)((nint)self + 4);
+        if (*text == 0)
+        {
+            return -1;
+        }
+        switch (atoi(indexText))
+        {
+            case 1:
+                SetText1(eprom, text);
+                break;
+            case 2:
+                SetText2(eprom, text);
+                break;
+            case 3:
+                SetText3(eprom, text);
+                break;
+            case 4:
+                SetText4(eprom, text);
+                break;
+            default:
+                return -1;
+        }
+        return 1;
+    }
+
+    /// <summary>
+    /// "FPGA address value" writes the register of the module at offset 4.
+    /// </summary>
+    internal unsafe static int bax(SYTATOR.Parser_FPGA* self, sbyte* command)
+    {
+        fixed (byte* word = "FPGA"u8)
+        {
+            if (!IsFirstWord(command, (sbyte*)word))
+            {
+                return 0;
+            }
+        }
+        sbyte* addressText = NextWord(command);
+        sbyte* valueText = NextWord(addressText);
+        if (*valueText == 0)
+        {
+            return -1;
+        }
+        ayb((SYTATOR.Module_FPGA*)*(int*)((nint)self + 4), (byte)atoi(addressText), (byte)atoi(valueText));
+        return 1;
     }
 }
