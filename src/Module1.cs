@@ -561,8 +561,6 @@ internal partial class Module1
         ary(self, false);
         ary(self, true);
         ary(self, false);
-        ary(self, true);
-        ary(self, false);
     }
 
     /// <summary>
@@ -1837,7 +1835,7 @@ internal partial class Module1
 
     internal unsafe static void LogDump(MY_LOG* log, _iobuf* stream, sbyte* data, uint length)
     {
-        bau(log, (_iobuf*)*(int*)((nint)log + 16), (byte*)data, length);
+        bau(log, stream, (byte*)data, length);
     }
 
     internal unsafe static void LogDump(MY_LOG* log, uint* data, uint length)
