@@ -326,7 +326,7 @@ internal unsafe static class CRuntime
         {
             return "";
         }
-        return digits.PadLeft(precision, '0');
+        return digits.PadLeft(Math.Max(precision, 0), '0');
     }
 
     private static string Real(double magnitude, char conversion, int precision, bool alternate)
