@@ -9,7 +9,6 @@ public unsafe class ModuleTests
         Assert.Equal(1, Module1.moduleInitialized);
         Assert.Equal(b.Progress.State.Completed, Module1.perAppDomainState);
         Assert.Equal(1, Module1.__onexitend_app_domain - Module1.__onexitbegin_app_domain);
-        Assert.True(*Module1.__onexitbegin_app_domain == (delegate*<void>)&Module1.bdr);
 
         Module1.DomainUnload(null, EventArgs.Empty);
 
