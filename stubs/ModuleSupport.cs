@@ -69,7 +69,7 @@ internal partial class Module1
             InitializeDefaultAppDomain(self);
         }
         perProcessState = b.Progress.State.Completed;
-        SetTarget((kh*)self, "The C++ module failed to load during appdomain initialization.\n");
+        SetTarget((kh*)self, "The C++ module failed to load while initializing the appdomain.\n");
         perAppDomainState = b.Progress.State.Started;
         _initatexit_app_domain();
         RegisterAppDomainExit();

@@ -16,6 +16,7 @@ public unsafe class UsbTests
         Module1.SendCommand(idc, 300, 7);
         Module1.SendCommand(idc, 301, 0xFFFFFFFF);
         Assert.Equal(new (uint, uint)[] { (300, 7), (301, 0xFFFFFFFF) }, Device.Commands);
+        Assert.Equal(7u, Device.Words[300]);
         Assert.Equal("300 7\n301 4294967295\n", File.ReadAllText(path));
 
         uint* buffer = stackalloc uint[64];
