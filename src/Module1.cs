@@ -2700,13 +2700,20 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// True when the first word of command, up to a space or the end, is word.
+    /// Finds the two words after the command word. Like the parsers it returns 0 when the first
+    /// word, up to a space or the end, is not word, -1 when the second word after it is missing,
+    /// and 1 otherwise.
     /// </summary>
-    [return: MarshalAs(UnmanagedType.U1)]
-    internal unsafe static bool IsFirstWord(sbyte* command, sbyte* word)
+    internal unsafe static int SplitCommand(sbyte* command, sbyte* word, sbyte** first, sbyte** second)
     {
         uint length = strlen(word);
-        return strncmp(command, word, length) == 0 && (*(sbyte*)((nint)command + length) == 0 || *(sbyte*)((nint)command + length) == 32);
+        if (strncmp(command, word, length) != 0 || (*(sbyte*)((nint)command + length) != 0 && *(sbyte*)((nint)command + length) != 32))
+        {
+            return 0;
+        }
+        *first = NextWord(command);
+        *second = NextWord(*first);
+        return (**second == 0) ? -1 : 1;
     }
 
     /// <summary>
@@ -2733,21 +2740,18 @@ internal partial class Module1
     /// </summary>
     internal unsafe static int bav(SYTATOR.Parser_USB_CPU* self, sbyte* command)
     {
+        sbyte* commandText;
+        sbyte* valueText;
+        int result;
         fixed (byte* word = "USB_CPU"u8)
         {
-            if (!IsFirstWord(command, (sbyte*)word))
-            {
-                return 0;
-            }
+            result = SplitCommand(command, (sbyte*)word, &commandText, &valueText);
         }
-        sbyte* commandText = NextWord(command);
-        sbyte* valueText = NextWord(commandText);
-        if (*valueText == 0)
+        if (result == 1)
         {
-            return -1;
+            SendCommand((USB.USB_IDC*)*(int*)(*(int*)((nint)self + 4) + 4), (uint)atoi(commandText), (uint)atoi(valueText));
         }
-        SendCommand((USB.USB_IDC*)*(int*)(*(int*)((nint)self + 4) + 4), (uint)atoi(commandText), (uint)atoi(valueText));
-        return 1;
+        return result;
     }
 
     /// <summary>
@@ -2756,38 +2760,36 @@ internal partial class Module1
     /// </summary>
     internal unsafe static int baw(SYTATOR.Parser_EPROM* self, sbyte* command)
     {
+        sbyte* indexText;
+        sbyte* text;
+        int result;
         fixed (byte* word = "EPROM"u8)
         {
-            if (!IsFirstWord(command, (sbyte*)word))
+            result = SplitCommand(command, (sbyte*)word, &indexText, &text);
+        }
+        SYTATOR.Module_EPROM* eprom = (SYTATOR.Module_EPROM*)*(int*)((nint)self + 4);
+        if (result == 1)
+        {
+            switch (atoi(indexText))
             {
-                return 0;
+                case 1:
+                    SetText1(eprom, text);
+                    break;
+                case 2:
+                    SetText2(eprom, text);
+                    break;
+                case 3:
+                    SetText3(eprom, text);
+                    break;
+                case 4:
+                    SetText4(eprom, text);
+                    break;
+                default:
+                    result = -1;
+                    break;
             }
         }
-        sbyte* indexText = NextWord(command);
-        sbyte* text = NextWord(indexText);
-        SYTATOR.Module_EPROM* eprom = (SYTATOR.Module_EPROM*)*(int*)((nint)self + 4);
-        if (*text == 0)
-        {
-            return -1;
-        }
-        switch (atoi(indexText))
-        {
-            case 1:
-                SetText1(eprom, text);
-                break;
-            case 2:
-                SetText2(eprom, text);
-                break;
-            case 3:
-                SetText3(eprom, text);
-                break;
-            case 4:
-                SetText4(eprom, text);
-                break;
-            default:
-                return -1;
-        }
-        return 1;
+        return result;
     }
 
     /// <summary>
@@ -2795,20 +2797,17 @@ internal partial class Module1
     /// </summary>
     internal unsafe static int bax(SYTATOR.Parser_FPGA* self, sbyte* command)
     {
+        sbyte* addressText;
+        sbyte* valueText;
+        int result;
         fixed (byte* word = "FPGA"u8)
         {
-            if (!IsFirstWord(command, (sbyte*)word))
-            {
-                return 0;
-            }
+            result = SplitCommand(command, (sbyte*)word, &addressText, &valueText);
         }
-        sbyte* addressText = NextWord(command);
-        sbyte* valueText = NextWord(addressText);
-        if (*valueText == 0)
+        if (result == 1)
         {
-            return -1;
+            ayb((SYTATOR.Module_FPGA*)*(int*)((nint)self + 4), (byte)atoi(addressText), (byte)atoi(valueText));
         }
-        ayb((SYTATOR.Module_FPGA*)*(int*)((nint)self + 4), (byte)atoi(addressText), (byte)atoi(valueText));
-        return 1;
+        return result;
     }
 }
