@@ -1759,7 +1759,7 @@ internal partial class Module1
     {
         if ((*(int*)((nint)log + 12) & 1) == 0 && *(int*)((nint)log + 8) != 0)
         {
-            string_delete((sbyte**)(*(int*)((nint)log + 4) + *(int*)((nint)log + 8) * 4));
+            string_delete((sbyte**)(*(int*)((nint)log + 4) + (*(int*)((nint)log + 8) - 1) * 4));
             *(int*)((nint)log + 8) = *(int*)((nint)log + 8) - 1;
         }
     }

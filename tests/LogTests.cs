@@ -26,6 +26,8 @@ public unsafe class LogTests
         Module1.LogPrint(log, 48879u, Text("%08X|"));
         Module1.LogWrite(log, true, Text("%d\n"));
         Assert.Equal("[a][b] start\n  -42|4000000000|[name]|3.14|0000BEEF|1\n", File.ReadAllText(path));
+        Module1.PopPrefix(log);
+        Assert.Equal(0, *(int*)(*(int*)((nint)log + 4) + 4));
         Module1.Destruct(log);
     }
 
