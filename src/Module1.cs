@@ -2448,25 +2448,17 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Writes the prefixes 0..depth-1 and then the text, with the same steps as LogPrint.
+    /// Writes the prefixes 0..depth-1 and then the text, each through LogPrint.
     /// </summary>
     internal unsafe static void bat(MY_LOG* log, sbyte* text)
     {
-        if ((*(int*)((nint)log + 12) & 1) == 0)
+        fixed (byte* format = "%s"u8)
         {
-            if (*(int*)((nint)log + 16) == 0)
+            for (int index = 0; index < *(int*)((nint)log + 8); index++)
             {
-                bam(log);
+                LogPrint(log, (sbyte*)*(int*)(*(int*)((nint)log + 4) + index * 4), (sbyte*)format);
             }
-            fixed (byte* format = "%s"u8)
-            {
-                for (int index = 0; index < *(int*)((nint)log + 8); index++)
-                {
-                    fprintf((_iobuf*)*(int*)((nint)log + 16), (sbyte*)format, (sbyte*)*(int*)(*(int*)((nint)log + 4) + index * 4));
-                }
-                fprintf((_iobuf*)*(int*)((nint)log + 16), (sbyte*)format, text);
-            }
-            fflush((_iobuf*)*(int*)((nint)log + 16));
+            LogPrint(log, text, (sbyte*)format);
         }
     }
 

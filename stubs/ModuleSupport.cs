@@ -179,20 +179,16 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Roots value: a new handle cell when the root holds none, else a new target for its handle.
+    /// Roots value as the target of the root's handle, which kh's Construct gives it when it holds
+    /// none.
     /// </summary>
     internal unsafe static void bdz(b.kl* root, object value)
     {
         if (*(int*)root == 0)
         {
-            nint* cell = (nint*)@new(8);
-            *cell = GCHandle.ToIntPtr(GCHandle.Alloc(value));
-            *(int*)root = (int)cell;
+            Construct((kh*)root);
         }
-        else
-        {
-            GCHandle handle = GCHandle.FromIntPtr(*(nint*)*(int*)root);
-            handle.Target = value;
-        }
+        GCHandle handle = GCHandle.FromIntPtr(*(nint*)*(int*)root);
+        handle.Target = value;
     }
 }
