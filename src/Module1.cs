@@ -745,7 +745,7 @@ internal partial class Module1
     internal unsafe static void SendCommand(USB.USB_IDC* self, uint command, uint value)
     {
         // The three middle arguments are always -1.
-        asu(self, command, -1, -1, -1, (int)value);
+        SendPacket(self, command, -1, -1, -1, (int)value);
     }
 
     /// <summary>
@@ -779,17 +779,17 @@ internal partial class Module1
 
     internal unsafe static void ReadDefaultLength(USB.USB_IDC* self, uint address, uint* buffer)
     {
-        atq((USB.USBX*)self, address, buffer, 64);
+        ReadWords((USB.USBX*)self, address, buffer, 64);
     }
 
     internal unsafe static void Read(USB.USB_IDC* self, uint address, uint* buffer, int count)
     {
-        atq((USB.USBX*)self, address, buffer, count);
+        ReadWords((USB.USBX*)self, address, buffer, count);
     }
 
     internal unsafe static void TransferDefault(USB.USB_IDC* self, uint request, uint value, uint* buffer)
     {
-        atc(self, 160, request, value, buffer);
+        ControlTransfer(self, 160, request, value, buffer);
     }
 
     /// <summary>
@@ -839,7 +839,7 @@ internal partial class Module1
 
     internal unsafe static void ReadBlock(USB.USBX* self, byte* buffer)
     {
-        atu(self, buffer, 1023);
+        ReadStream(self, buffer, 1023);
     }
 
     /// <summary>
@@ -1865,7 +1865,7 @@ internal partial class Module1
 
     internal unsafe static void* DeletingDestruct(USB.USB_Group* self, uint flags)
     {
-        ath(self);
+        Destruct(self);
         if ((flags & 1u) != 0)
         {
             delete(self);
@@ -1890,12 +1890,12 @@ internal partial class Module1
 
     internal unsafe static void SetLogFile(USB.UIDC2* self, _iobuf* stream)
     {
-        asq((USB.USB_IDC*)self, stream);
+        SetLogStream((USB.USB_IDC*)self, stream);
     }
 
     internal unsafe static void ReadData(USB.UIDC2* self, byte* buffer)
     {
-        atr((USB.USBX*)self, buffer);
+        ReadPacket((USB.USBX*)self, buffer);
     }
 
     /// <summary>
@@ -2533,7 +2533,7 @@ internal partial class Module1
     /// Sends the command packet to the device whose CCyUSBDevice is held at offset 4. When a log
     /// stream is held at offset 264, the command and value are written to it as a line.
     /// </summary>
-    internal unsafe static void asu(USB.USB_IDC* usb, uint command, int first, int second, int third, int value)
+    internal unsafe static void SendPacket(USB.USB_IDC* usb, uint command, int first, int second, int third, int value)
     {
         int* packet = stackalloc int[5] { (int)command, first, second, third, value };
         uint returned;
@@ -2552,7 +2552,7 @@ internal partial class Module1
     /// <summary>
     /// Reads count words from address.
     /// </summary>
-    internal unsafe static void atq(USB.USBX* usbx, uint address, uint* buffer, int count)
+    internal unsafe static void ReadWords(USB.USBX* usbx, uint address, uint* buffer, int count)
     {
         uint* request = stackalloc uint[2] { address, (uint)count };
         uint returned;
@@ -2562,7 +2562,7 @@ internal partial class Module1
     /// <summary>
     /// Sends a vendor control request and puts the one-word answer in buffer.
     /// </summary>
-    internal unsafe static void atc(USB.USB_IDC* usb, uint request, uint wValue, uint wIndex, uint* buffer)
+    internal unsafe static void ControlTransfer(USB.USB_IDC* usb, uint request, uint wValue, uint wIndex, uint* buffer)
     {
         uint* setup = stackalloc uint[3] { request, wValue, wIndex };
         uint returned;
@@ -2572,7 +2572,7 @@ internal partial class Module1
     /// <summary>
     /// Reads size bytes of the device's data stream.
     /// </summary>
-    internal unsafe static void atu(USB.USBX* usbx, byte* buffer, int size)
+    internal unsafe static void ReadStream(USB.USBX* usbx, byte* buffer, int size)
     {
         uint returned;
         DeviceIoControl(UsbDeviceHandle((CCyUSBDevice*)*(int*)((nint)usbx + 4)), CyUsb.StreamCode, null, 0, buffer, (uint)size, &returned, null);
@@ -2581,17 +2581,17 @@ internal partial class Module1
     /// <summary>
     /// Reads one 64-byte packet of the data stream.
     /// </summary>
-    internal unsafe static void atr(USB.USBX* usbx, byte* buffer)
+    internal unsafe static void ReadPacket(USB.USBX* usbx, byte* buffer)
     {
-        atu(usbx, buffer, 64);
+        ReadStream(usbx, buffer, 64);
     }
 
-    internal unsafe static void asq(USB.USB_IDC* usb, _iobuf* stream)
+    internal unsafe static void SetLogStream(USB.USB_IDC* usb, _iobuf* stream)
     {
         *(int*)((nint)usb + 264) = (int)stream;
     }
 
-    internal unsafe static void ath(USB.USB_Group* self)
+    internal unsafe static void Destruct(USB.USB_Group* self)
     {
         Clear(self);
     }
