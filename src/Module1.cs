@@ -1347,15 +1347,16 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Works like ToggleBit but goes through the banked accessors ayp and ayo.
+    /// Works like ToggleBit but goes through the banked accessors ReadBankRegister and
+    /// WriteBankRegister.
     /// </summary>
     internal unsafe static void ToggleBankBit(SYTATOR.Module_FPGA* self, byte bank, byte address, byte bitIndex)
     {
         if (*(byte*)((nint)self + 144) != 0)
         {
-            byte value = ayp(self, bank, address);
+            byte value = ReadBankRegister(self, bank, address);
             value = (byte)((uint)value ^ (uint)(1 << (int)bitIndex));
-            ayo(self, bank, address, value);
+            WriteBankRegister(self, bank, address, value);
         }
     }
 
@@ -1595,7 +1596,7 @@ internal partial class Module1
 
     internal unsafe static uint ReadStatus(SYTATOR.Module_FPGA* self)
     {
-        uint status = axz(self, 6);
+        uint status = ReadRegister(self, 6);
         return status;
     }
 
@@ -1610,7 +1611,7 @@ internal partial class Module1
         for (int index = 0; index < 8; index++)
         {
             ayb(self, 1, selector);
-            *(byte*)((nint)buffer + index) = axz(self, 59);
+            *(byte*)((nint)buffer + index) = ReadRegister(self, 59);
             selector = (byte)(selector + 1);
         }
     }
@@ -1626,10 +1627,10 @@ internal partial class Module1
         ayb(self, 50, (byte)(value + 1));
         // The call with second argument 1 carries the bank: 0 here, 1 in the slot-1 methods. The
         // call with second argument 2 is then driven 0, 1, 0, which the read methods never do.
-        ayc(self, 31, 1, 0);
-        ayc(self, 31, 2, 0);
-        ayc(self, 31, 2, 1);
-        ayc(self, 31, 2, 0);
+        WriteRegisterBit(self, 31, 1, 0);
+        WriteRegisterBit(self, 31, 2, 0);
+        WriteRegisterBit(self, 31, 2, 1);
+        WriteRegisterBit(self, 31, 2, 0);
     }
 
     /// <summary>
@@ -1639,8 +1640,8 @@ internal partial class Module1
     internal unsafe static byte ReadSlot0(SYTATOR.Module_FPGA* self, byte slot)
     {
         ayb(self, 49, slot);
-        ayc(self, 31, 1, 0);
-        byte result = (byte)(axz(self, 58) - 1);
+        WriteRegisterBit(self, 31, 1, 0);
+        byte result = (byte)(ReadRegister(self, 58) - 1);
         return result;
     }
 
@@ -1650,8 +1651,8 @@ internal partial class Module1
     internal unsafe static byte ReadSlot1(SYTATOR.Module_FPGA* self, byte slot)
     {
         ayb(self, 49, slot);
-        ayc(self, 31, 1, 1);
-        byte result = (byte)(axz(self, 58) + 1);
+        WriteRegisterBit(self, 31, 1, 1);
+        byte result = (byte)(ReadRegister(self, 58) + 1);
         return result;
     }
 
@@ -1659,10 +1660,10 @@ internal partial class Module1
     {
         ayb(self, 49, slot);
         ayb(self, 50, (byte)(value - 1));
-        ayc(self, 31, 1, 1);
-        ayc(self, 31, 2, 0);
-        ayc(self, 31, 2, 1);
-        ayc(self, 31, 2, 0);
+        WriteRegisterBit(self, 31, 1, 1);
+        WriteRegisterBit(self, 31, 2, 0);
+        WriteRegisterBit(self, 31, 2, 1);
+        WriteRegisterBit(self, 31, 2, 0);
     }
 
     /// <summary>
@@ -2613,14 +2614,14 @@ internal partial class Module1
     /// <summary>
     /// Reads the register from the device; the cache is left as it is.
     /// </summary>
-    internal unsafe static byte axz(SYTATOR.Module_FPGA* self, byte address)
+    internal unsafe static byte ReadRegister(SYTATOR.Module_FPGA* self, byte address)
     {
         uint value;
         Read((USB.USB_IDC*)*(int*)((nint)self + 4), address, &value, 1);
         return (byte)value;
     }
 
-    internal unsafe static void ayc(SYTATOR.Module_FPGA* self, byte address, uint bitIndex, uint value)
+    internal unsafe static void WriteRegisterBit(SYTATOR.Module_FPGA* self, byte address, uint bitIndex, uint value)
     {
         uint word = axy(self, address);
         set_bit(&word, bitIndex, value);
@@ -2630,15 +2631,15 @@ internal partial class Module1
     /// <summary>
     /// Selects the bank with bit 1 of address 31, as the slot methods do, then reads the register.
     /// </summary>
-    internal unsafe static byte ayp(SYTATOR.Module_FPGA* self, byte bank, byte address)
+    internal unsafe static byte ReadBankRegister(SYTATOR.Module_FPGA* self, byte bank, byte address)
     {
-        ayc(self, 31, 1, bank);
-        return axz(self, address);
+        WriteRegisterBit(self, 31, 1, bank);
+        return ReadRegister(self, address);
     }
 
-    internal unsafe static void ayo(SYTATOR.Module_FPGA* self, byte bank, byte address, byte value)
+    internal unsafe static void WriteBankRegister(SYTATOR.Module_FPGA* self, byte bank, byte address, byte value)
     {
-        ayc(self, 31, 1, bank);
+        WriteRegisterBit(self, 31, 1, bank);
         ayb(self, address, value);
     }
 
