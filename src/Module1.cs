@@ -529,7 +529,7 @@ internal partial class Module1
     internal unsafe static void WriteDefaultAddress(SYTATOR.SYN.SYN_CLR* self, uint value)
     {
         // Always passes address 6 together with the value.
-        arn(self, 6u, value);
+        WriteAddress(self, 6u, value);
     }
 
     /// <summary>
@@ -541,7 +541,7 @@ internal partial class Module1
 
     internal unsafe static void SetLoadLine(SYTATOR.SYN.SYN_CLR* self, [MarshalAs(UnmanagedType.U1)] bool state)
     {
-        aru(self, state);
+        WriteLoadLine(self, state);
     }
 
     /// <summary>
@@ -575,16 +575,16 @@ internal partial class Module1
         uint second = (uint)(*(int*)((nint)self + 8));
         uint third = (uint)(*(int*)((nint)self + 12));
         uint fourth = (uint)(*(int*)((nint)self + 16));
-        arq(self, 0u);
-        ars(self, 0u);
-        arr(self, 0u);
-        art(self, 0u);
+        SetValue1(self, 0u);
+        SetValue2(self, 0u);
+        SetValue3(self, 0u);
+        SetValue4(self, 0u);
         SetLoadLine(self, true);
         SetLoadLine(self, false);
-        arq(self, first);
-        ars(self, second);
-        arr(self, third);
-        art(self, fourth);
+        SetValue1(self, first);
+        SetValue2(self, second);
+        SetValue3(self, third);
+        SetValue4(self, fourth);
         ary(self, true);
         ary(self, false);
         ary(self, true);
@@ -618,19 +618,19 @@ internal partial class Module1
 
     internal unsafe static void ApplyValue1(SYTATOR.SYN.SYN_CLR* self, uint value)
     {
-        arq(self, value);
+        SetValue1(self, value);
         PulseClock(self);
     }
 
     internal unsafe static void ApplyValue2(SYTATOR.SYN.SYN_CLR* self, uint value)
     {
-        ars(self, value);
+        SetValue2(self, value);
         PulseClock(self);
     }
 
     internal unsafe static void ApplyValue3(SYTATOR.SYN.SYN_CLR* self, uint value)
     {
-        arr(self, value);
+        SetValue3(self, value);
         ary(self, true);
         ary(self, false);
         ary(self, true);
@@ -645,7 +645,7 @@ internal partial class Module1
 
     internal unsafe static void ApplyValue4(SYTATOR.SYN.SYN_CLR* self, uint value)
     {
-        art(self, value);
+        SetValue4(self, value);
         ary(self, true);
         ary(self, false);
         ary(self, true);
@@ -2644,28 +2644,28 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Keeps the first value at offset 4 and sends it as command 257. ars, arr and art do the same
-    /// for offsets 8, 12 and 16 and commands 258, 259 and 260.
+    /// Keeps the first value at offset 4 and sends it as command 257. SetValue2, SetValue3 and
+    /// SetValue4 do the same for offsets 8, 12 and 16 and commands 258, 259 and 260.
     /// </summary>
-    internal unsafe static void arq(SYTATOR.SYN.SYN_CLR* self, uint value)
+    internal unsafe static void SetValue1(SYTATOR.SYN.SYN_CLR* self, uint value)
     {
         *(int*)((nint)self + 4) = (int)value;
         SendCommand((USB.USB_IDC*)*(int*)self, 257, value);
     }
 
-    internal unsafe static void ars(SYTATOR.SYN.SYN_CLR* self, uint value)
+    internal unsafe static void SetValue2(SYTATOR.SYN.SYN_CLR* self, uint value)
     {
         *(int*)((nint)self + 8) = (int)value;
         SendCommand((USB.USB_IDC*)*(int*)self, 258, value);
     }
 
-    internal unsafe static void arr(SYTATOR.SYN.SYN_CLR* self, uint value)
+    internal unsafe static void SetValue3(SYTATOR.SYN.SYN_CLR* self, uint value)
     {
         *(int*)((nint)self + 12) = (int)value;
         SendCommand((USB.USB_IDC*)*(int*)self, 259, value);
     }
 
-    internal unsafe static void art(SYTATOR.SYN.SYN_CLR* self, uint value)
+    internal unsafe static void SetValue4(SYTATOR.SYN.SYN_CLR* self, uint value)
     {
         *(int*)((nint)self + 16) = (int)value;
         SendCommand((USB.USB_IDC*)*(int*)self, 260, value);
@@ -2674,7 +2674,7 @@ internal partial class Module1
     /// <summary>
     /// Drives the load line: command 272 with 0 or 1.
     /// </summary>
-    internal unsafe static void aru(SYTATOR.SYN.SYN_CLR* self, [MarshalAs(UnmanagedType.U1)] bool state)
+    internal unsafe static void WriteLoadLine(SYTATOR.SYN.SYN_CLR* self, [MarshalAs(UnmanagedType.U1)] bool state)
     {
         SendCommand((USB.USB_IDC*)*(int*)self, 272, state ? 1u : 0u);
     }
@@ -2687,7 +2687,7 @@ internal partial class Module1
         SendCommand((USB.USB_IDC*)*(int*)self, 273, state ? 1u : 0u);
     }
 
-    internal unsafe static void arn(SYTATOR.SYN.SYN_CLR* self, uint address, uint value)
+    internal unsafe static void WriteAddress(SYTATOR.SYN.SYN_CLR* self, uint address, uint value)
     {
         SendCommand((USB.USB_IDC*)*(int*)self, 256 + address, value);
     }
