@@ -506,17 +506,17 @@ internal partial class Module1
     internal unsafe static int ParseCommand(SYTATOR.Device_Generic* self, sbyte* command)
     {
         int result;
-        if (bav((SYTATOR.Parser_USB_CPU*)((nint)self + 56), command) == 1)
+        if (Parse((SYTATOR.Parser_USB_CPU*)((nint)self + 56), command) == 1)
         {
             result = 1;
         }
-        else if (baw((SYTATOR.Parser_EPROM*)((nint)self + 72), command) == 1)
+        else if (Parse((SYTATOR.Parser_EPROM*)((nint)self + 72), command) == 1)
         {
             result = 1;
         }
         else
         {
-            result = bax((SYTATOR.Parser_FPGA*)((nint)self + 64), command);
+            result = Parse((SYTATOR.Parser_FPGA*)((nint)self + 64), command);
         }
         return result;
     }
@@ -2731,7 +2731,7 @@ internal partial class Module1
     /// 4. Like the other parsers it returns 1 when handled, 0 when the first word is another, and
     /// -1 when a word is missing.
     /// </summary>
-    internal unsafe static int bav(SYTATOR.Parser_USB_CPU* self, sbyte* command)
+    internal unsafe static int Parse(SYTATOR.Parser_USB_CPU* self, sbyte* command)
     {
         sbyte* commandText;
         sbyte* valueText;
@@ -2751,7 +2751,7 @@ internal partial class Module1
     /// "EPROM index text" sets text 1..4 of the record at offset 4 to the rest of the line; another
     /// index is treated as missing.
     /// </summary>
-    internal unsafe static int baw(SYTATOR.Parser_EPROM* self, sbyte* command)
+    internal unsafe static int Parse(SYTATOR.Parser_EPROM* self, sbyte* command)
     {
         sbyte* indexText;
         sbyte* text;
@@ -2788,7 +2788,7 @@ internal partial class Module1
     /// <summary>
     /// "FPGA address value" writes the register of the module at offset 4.
     /// </summary>
-    internal unsafe static int bax(SYTATOR.Parser_FPGA* self, sbyte* command)
+    internal unsafe static int Parse(SYTATOR.Parser_FPGA* self, sbyte* command)
     {
         sbyte* addressText;
         sbyte* valueText;

@@ -39,9 +39,9 @@ public unsafe class DeviceTests
         Assert.Equal(0, Module1.ParseCommand(device, Text("")));
         Assert.Equal(-1, Module1.ParseCommand(device, Text("FPGA 17")));
         Assert.Equal(0, Module1.ParseCommand(device, Text("USB_CPU 5")));
-        Assert.Equal(-1, Module1.bav((SYTATOR.Parser_USB_CPU*)((nint)device + 56), Text("USB_CPU 5")));
-        Assert.Equal(-1, Module1.baw((SYTATOR.Parser_EPROM*)((nint)device + 72), Text("EPROM 5 TEXT")));
-        Assert.Equal(-1, Module1.baw((SYTATOR.Parser_EPROM*)((nint)device + 72), Text("EPROM 1")));
+        Assert.Equal(-1, Module1.Parse((SYTATOR.Parser_USB_CPU*)((nint)device + 56), Text("USB_CPU 5")));
+        Assert.Equal(-1, Module1.Parse((SYTATOR.Parser_EPROM*)((nint)device + 72), Text("EPROM 5 TEXT")));
+        Assert.Equal(-1, Module1.Parse((SYTATOR.Parser_EPROM*)((nint)device + 72), Text("EPROM 1")));
         Assert.Equal(2, Device.Commands.Count);
     }
 
