@@ -523,7 +523,7 @@ internal partial class Module1
 
     internal unsafe static void LogWrite(MY_LOG* log, sbyte* text)
     {
-        bat(log, text);
+        PrintPrefixed(log, text);
     }
 
     internal unsafe static void WriteDefaultAddress(SYTATOR.SYN.SYN_CLR* self, uint value)
@@ -1711,21 +1711,21 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Does nothing unless a stream is open. That stream is closed before bam runs.
+    /// Does nothing unless a stream is open. That stream is closed before OpenStream runs.
     /// </summary>
     internal unsafe static void Reopen(MY_LOG* log)
     {
         if (*(int*)((nint)log + 16) != 0)
         {
             fclose((_iobuf*)*(int*)((nint)log + 16));
-            bam(log);
+            OpenStream(log);
         }
     }
 
     internal unsafe static void Open(MY_LOG* log, sbyte* path)
     {
-        bal(log, path);
-        bam(log);
+        SetFileName(log, path);
+        OpenStream(log);
     }
 
     /// <summary>
@@ -1766,7 +1766,7 @@ internal partial class Module1
     }
 
     /// <summary>
-    /// Skipped while the log is disabled. If no stream is open, bam runs before the write. Every
+    /// Skipped while the log is disabled. If no stream is open, OpenStream opens one first. Every
     /// entry is flushed at once, so the file holds it even if the process ends abruptly. The other
     /// LogPrint overloads follow the same steps.
     /// </summary>
@@ -1776,7 +1776,7 @@ internal partial class Module1
         {
             if (*(int*)((nint)log + 16) == 0)
             {
-                bam(log);
+                OpenStream(log);
             }
             fprintf((_iobuf*)*(int*)((nint)log + 16), format, value);
             fflush((_iobuf*)*(int*)((nint)log + 16));
@@ -1789,7 +1789,7 @@ internal partial class Module1
         {
             if (*(int*)((nint)log + 16) == 0)
             {
-                bam(log);
+                OpenStream(log);
             }
             fprintf((_iobuf*)*(int*)((nint)log + 16), format, value);
             fflush((_iobuf*)*(int*)((nint)log + 16));
@@ -1802,7 +1802,7 @@ internal partial class Module1
         {
             if (*(int*)((nint)log + 16) == 0)
             {
-                bam(log);
+                OpenStream(log);
             }
             fprintf((_iobuf*)*(int*)((nint)log + 16), format, value);
             fflush((_iobuf*)*(int*)((nint)log + 16));
@@ -1815,7 +1815,7 @@ internal partial class Module1
         {
             if (*(int*)((nint)log + 16) == 0)
             {
-                bam(log);
+                OpenStream(log);
             }
             fprintf((_iobuf*)*(int*)((nint)log + 16), format, value);
             fflush((_iobuf*)*(int*)((nint)log + 16));
@@ -1826,22 +1826,22 @@ internal partial class Module1
     {
         // Uses the stream at offset 16 as it is. Unlike LogPrint, it opens nothing and does not
         // check the disabled bit.
-        bau(log, (_iobuf*)*(int*)((nint)log + 16), (byte*)data, length);
+        Dump(log, (_iobuf*)*(int*)((nint)log + 16), (byte*)data, length);
     }
 
     internal unsafe static void LogDump(MY_LOG* log, byte* data, uint length)
     {
-        bau(log, (_iobuf*)*(int*)((nint)log + 16), data, length);
+        Dump(log, (_iobuf*)*(int*)((nint)log + 16), data, length);
     }
 
     internal unsafe static void LogDump(MY_LOG* log, _iobuf* stream, sbyte* data, uint length)
     {
-        bau(log, stream, (byte*)data, length);
+        Dump(log, stream, (byte*)data, length);
     }
 
     internal unsafe static void LogDump(MY_LOG* log, uint* data, uint length)
     {
-        bau(log, (_iobuf*)*(int*)((nint)log + 16), data, length);
+        Dump(log, (_iobuf*)*(int*)((nint)log + 16), data, length);
     }
 
     internal static void debugdump_push_level()
@@ -1861,7 +1861,7 @@ internal partial class Module1
 
     internal unsafe static void LogWrite(MY_LOG* log, [MarshalAs(UnmanagedType.U1)] bool value, sbyte* format)
     {
-        bat(log, value, format);
+        LogPrint(log, value, format);
     }
 
     internal unsafe static void* DeletingDestruct(USB.USB_Group* self, uint flags)
@@ -2420,7 +2420,7 @@ internal partial class Module1
         return log;
     }
 
-    internal unsafe static void bal(MY_LOG* log, sbyte* path)
+    internal unsafe static void SetFileName(MY_LOG* log, sbyte* path)
     {
         strasgn((sbyte**)log, path);
     }
@@ -2428,7 +2428,7 @@ internal partial class Module1
     /// <summary>
     /// Opens the file named at offset 0 into the stream at 16, which stays 0 when it cannot.
     /// </summary>
-    internal unsafe static void bam(MY_LOG* log)
+    internal unsafe static void OpenStream(MY_LOG* log)
     {
         *(int*)((nint)log + 16) = (int)MY_LOG_fopen((sbyte*)*(int*)log);
     }
@@ -2451,7 +2451,7 @@ internal partial class Module1
     /// <summary>
     /// Writes the prefixes 0..depth-1 and then the text, each through LogPrint.
     /// </summary>
-    internal unsafe static void bat(MY_LOG* log, sbyte* text)
+    internal unsafe static void PrintPrefixed(MY_LOG* log, sbyte* text)
     {
         fixed (byte* format = "%s"u8)
         {
@@ -2463,7 +2463,7 @@ internal partial class Module1
         }
     }
 
-    internal unsafe static void bat(MY_LOG* log, [MarshalAs(UnmanagedType.U1)] bool value, sbyte* format)
+    internal unsafe static void LogPrint(MY_LOG* log, [MarshalAs(UnmanagedType.U1)] bool value, sbyte* format)
     {
         LogPrint(log, value ? 1 : 0, format);
     }
@@ -2471,7 +2471,7 @@ internal partial class Module1
     /// <summary>
     /// Dumps the bytes as hex, 16 a line. Nothing is written when stream is 0.
     /// </summary>
-    internal unsafe static void bau(MY_LOG* log, _iobuf* stream, byte* data, uint length)
+    internal unsafe static void Dump(MY_LOG* log, _iobuf* stream, byte* data, uint length)
     {
         fixed (byte* format = "%02X "u8)
         {
@@ -2485,7 +2485,7 @@ internal partial class Module1
     /// <summary>
     /// Dumps the words as hex, 8 a line. Nothing is written when stream is 0.
     /// </summary>
-    internal unsafe static void bau(MY_LOG* log, _iobuf* stream, uint* data, uint length)
+    internal unsafe static void Dump(MY_LOG* log, _iobuf* stream, uint* data, uint length)
     {
         fixed (byte* format = "%08X "u8)
         {
