@@ -2100,15 +2100,15 @@ internal partial class Module1
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool NeedsInitialization()
     {
-        // True when bcg() holds and aop is not set, or when bch() holds, aor is not set and native
+        // True when the per-process part is not initialized, or the native part is not and native
         // startup has not begun.
-        return ((byte)((bcg() && !aop) || (bch() && !aor && __native_startup_state == __enative_startup_state.__uninitialized) ? 1 : 0)) != 0;
+        return (HasPerProcess() && !perProcessInitialized) || (HasNative() && !nativeInitialized && __native_startup_state == __enative_startup_state.__uninitialized);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
     internal static bool NeedsUninitialization()
     {
-        return aoq;
+        return defaultDomainStarted;
     }
 
     internal static void ClearModuleInitialized()
@@ -2149,7 +2149,7 @@ internal partial class Module1
     internal unsafe static void InitializeDefaultAppDomain(b.LanguageSupport* self)
     {
         SetTarget((kh*)self, "The C++ module failed to load while attempting to initialize the default appdomain.\n");
-        bck();
+        StartDefaultDomain();
     }
 
     [DebuggerStepThrough]
@@ -2167,7 +2167,7 @@ internal partial class Module1
     internal unsafe static int UninitializeDefaultDomain(void* cookie)
     {
         _exit_callback();
-        aop = false;
+        perProcessInitialized = false;
         // _cexit runs only when apa is set. Native startup is then marked uninitialized so it can
         // run again.
         if (apa)
@@ -2176,7 +2176,7 @@ internal partial class Module1
             __native_startup_state = __enative_startup_state.__uninitialized;
             apa = false;
         }
-        aor = false;
+        nativeInitialized = false;
         return 0;
     }
 
@@ -2244,7 +2244,7 @@ internal partial class Module1
                 Interlocked.Increment(ref aos);
                 flag = true;
             }
-            bcy(self);
+            RunStartupStages(self);
         }
         catch (Exception ex)
         {
@@ -2304,7 +2304,7 @@ internal partial class Module1
 
     internal unsafe static void RegisterAppDomainExit()
     {
-        _atexit_m_appdomain(&bdr);
+        _atexit_m_appdomain(&ClearModuleState);
     }
 
     [DebuggerStepThrough]
@@ -2356,7 +2356,7 @@ internal partial class Module1
     internal unsafe static void Construct(b.kl* self, object value)
     {
         *(int*)self = 0;
-        bdz(self, value);
+        SetRootValue(self, value);
     }
 
     [DebuggerStepThrough]

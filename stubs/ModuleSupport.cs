@@ -29,11 +29,11 @@ internal partial class Module1
     /// </summary>
     internal static int aos;
 
-    internal static bool aop;
+    internal static bool perProcessInitialized;
 
-    internal static bool aoq;
+    internal static bool defaultDomainStarted;
 
-    internal static bool aor;
+    internal static bool nativeInitialized;
 
     internal static bool apa;
 
@@ -61,7 +61,7 @@ internal partial class Module1
     /// Runs the startup stages in order. Each stage sets its message first, so a failure reports
     /// the stage it was in.
     /// </summary>
-    internal unsafe static void bcy(b.LanguageSupport* self)
+    internal unsafe static void RunStartupStages(b.LanguageSupport* self)
     {
         perProcessState = b.Progress.State.Started;
         if (NeedsInitialization())
@@ -78,24 +78,24 @@ internal partial class Module1
         InitializeUninitializer(self);
     }
 
-    internal unsafe static void bck()
+    internal unsafe static void StartDefaultDomain()
     {
         _initatexit_m();
         __native_startup_state = __enative_startup_state.__initialized;
-        aop = true;
-        aor = true;
+        perProcessInitialized = true;
+        nativeInitialized = true;
         apa = true;
-        aoq = true;
+        defaultDomainStarted = true;
         defaultDomainInitialized = true;
         DefaultDomainCallback(null);
     }
 
-    internal static bool bcg()
+    internal static bool HasPerProcess()
     {
         return AppDomain.CurrentDomain.IsDefaultAppDomain();
     }
 
-    internal static bool bch()
+    internal static bool HasNative()
     {
         return true;
     }
@@ -106,7 +106,7 @@ internal partial class Module1
         {
             UninitializeDefaultDomain(null);
         }
-        aoq = false;
+        defaultDomainStarted = false;
     }
 
     /// <summary>
@@ -157,7 +157,7 @@ internal partial class Module1
         end = null;
     }
 
-    internal static void bdr()
+    internal static void ClearModuleState()
     {
         ClearModuleInitialized();
         ClearExitEntered();
@@ -182,7 +182,7 @@ internal partial class Module1
     /// Roots value as the target of the root's handle, which kh's Construct gives it when it holds
     /// none.
     /// </summary>
-    internal unsafe static void bdz(b.kl* root, object value)
+    internal unsafe static void SetRootValue(b.kl* root, object value)
     {
         if (*(int*)root == 0)
         {
